@@ -16,6 +16,9 @@ using System.Windows;
 using System.Diagnostics;
 using System.Reflection;
 using System.Security.AccessControl;
+using elmeLor.Model;
+using elmeLor.Signing;
+using PDFSigningClientApp.Dto;
 
 namespace elmeLor
 {
@@ -3395,7 +3398,7 @@ namespace elmeLor
                 Process martus = new Process();
                 martus.StartInfo.UseShellExecute = true;
                 martus.StartInfo.FileName = SignerAppPath;
-                martus.StartInfo.Arguments = "\"" + _filePath + "\\" + Path.GetFileNameWithoutExtension(_pdfFileName) + "\\" + _pdfFileName + "*" + RemoveQuotes(_serverMachineName) + "*" + RemoveQuotes(_clientAction);
+                martus.StartInfo.Arguments = "\"" + _filePath + "\\" + Path.GetFileNameWithoutExtension(_pdfFileName) + "\\" + _pdfFileName + "*" + RemoveQuotes(_serverMachineName) + "*" + RemoveQuotes(_clientAction) + "\"";
 
                 martus.Start();
 
@@ -3768,7 +3771,7 @@ namespace elmeLor
                 String folderName;
                 foreach (String foldername in Directory.GetDirectories(_filePath))
                 {
-                    folderName = foldername.Substring(foldername.LastIndexOf(@"\")).Remove(0, 1);
+                    folderName = Path.GetFileName(foldername);
                     if (folderName != "Images" && folderName != "Video")
                     {
                         Directory.Delete(foldername, true);
@@ -4670,4 +4673,10 @@ namespace elmeLor
         #endregion Declarations
 
     }
+
+    /// <summary>
+    /// Signature for callbacks that report the results of a secure connection to the sender.
+    /// </summary>
+    public delegate void SecureConnectionResultsCallback(object sender,
+                        SecureConnectionResults args);
 }
