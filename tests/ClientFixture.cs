@@ -9,8 +9,9 @@ namespace elmeLor.Tests
 {
     /// <summary>
     /// Starts the built client once, as the README's start command does, with settings of its own:
-    /// its own machine-wide registry, home folder (for the per-user registry) and home screen
-    /// folders. A per-user TimeSpan is set before the start, to be left alone by the defaults.
+    /// its own machine-wide registry and home folder (for the per-user registry). The home screen
+    /// folders are in the data folder, as the shipped settings have them. A per-user TimeSpan is
+    /// set before the start, to be left alone by the defaults.
     /// </summary>
     public sealed class ClientFixture : IDisposable
     {
@@ -22,12 +23,10 @@ namespace elmeLor.Tests
         public ClientFixture()
         {
             Root = Path.Combine(Path.GetTempPath(), "ixsaLiaClientTests-" + Guid.NewGuid().ToString("N"));
-            ImagePath = Path.Combine(Root, "Images");
-            Directory.CreateDirectory(ImagePath);
-            Directory.CreateDirectory(Path.Combine(Root, "Video"));
+            ImagePath = Path.Combine(DataFolder, "Images");
             string machine = Path.Combine(Root, "registry", "LocalMachine", "software", "ixsalia pro client");
             WriteValues(machine, "Port Number", Port.ToString(), "AuthenticationID", AuthId);
-            WriteValues(Path.Combine(machine, "client home screen"), "Image-Path", ImagePath, "Video-Path", Path.Combine(Root, "Video"));
+            WriteValues(Path.Combine(machine, "client home screen"), "Image-Path", ImagePath, "Video-Path", Path.Combine(DataFolder, "Video"));
             string home = Path.Combine(Root, "home");
             UserSettings = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "ixsalia pro client", "client home screen", "values.xml");
             WriteValues(Path.GetDirectoryName(UserSettings), "TimeSpan", "7000");
@@ -49,6 +48,9 @@ namespace elmeLor.Tests
             WaitFor(() => File.ReadAllText(UserSettings).Contains("Password"));
             UserSettingsAtStart = File.ReadAllText(UserSettings);
         }
+
+        public static readonly string DataFolder =
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ixsaLia Pro Client");
 
         public string Root { get; private set; }
         public string ImagePath { get; private set; }

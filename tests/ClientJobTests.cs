@@ -14,9 +14,6 @@ namespace elmeLor.Tests
     /// </summary>
     public class ClientJobTests : IClassFixture<ClientFixture>
     {
-        private static readonly string DataFolder =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ixsaLia Pro Client");
-
         private readonly ClientFixture _client;
 
         public ClientJobTests(ClientFixture client)
@@ -101,7 +98,7 @@ namespace elmeLor.Tests
             {
                 session.Send("2", ServerStandIn.PushPdfBody("DONE", "push.pdf", "test-server", Sample("sample.xml"), Sample("sample.pdf")));
                 Assert.Equal("Received PDF file push.pdf of length " + Sample("sample.pdf").Length, session.ReceiveText());
-                string folder = Path.Combine(DataFolder, "push");
+                string folder = Path.Combine(ClientFixture.DataFolder, "push");
                 Assert.Equal(Sample("sample.pdf"), File.ReadAllBytes(Path.Combine(folder, "push.pdf")));
                 Assert.Equal(Sample("sample.xml"), File.ReadAllBytes(Path.Combine(folder, "push.xml")));
                 Assert.True(File.Exists(Path.Combine(folder, "ParameterSchema.xml")));
