@@ -10,7 +10,7 @@ namespace elmeLor.Tests
     /// <summary>
     /// Starts the built client once, as the README's start command does, with settings of its own:
     /// its own machine-wide registry and home folder (for the per-user registry). The home screen
-    /// folders are in the data folder, as the shipped settings have them. A per-user TimeSpan is
+    /// folders are in the data folder, as the shipped settings have them. A per-user ScrollBarOption is
     /// set before the start, to be left alone by the defaults.
     /// </summary>
     public sealed class ClientFixture : IDisposable
@@ -29,7 +29,7 @@ namespace elmeLor.Tests
             WriteValues(Path.Combine(machine, "client home screen"), "Image-Path", ImagePath, "Video-Path", Path.Combine(DataFolder, "Video"));
             string home = Path.Combine(Root, "home");
             UserSettings = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "ixsalia pro client", "client home screen", "values.xml");
-            WriteValues(Path.GetDirectoryName(UserSettings), "TimeSpan", "7000");
+            WriteValues(Path.GetDirectoryName(UserSettings), "ScrollBarOption", "1");
 
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "start-client.sh")))

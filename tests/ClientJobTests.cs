@@ -202,7 +202,8 @@ namespace elmeLor.Tests
             }
             Assert.Contains("name=\"Display-Type\"\ntype=\"string\">2<", _client.UserSettingsAtStart);
             Assert.Contains("name=\"Password\"\ntype=\"string\">" + password + "<", _client.UserSettingsAtStart);
-            Assert.Contains("name=\"TimeSpan\"\ntype=\"string\">7000<", _client.UserSettingsAtStart);
+            Assert.Contains("name=\"TimeSpan\"\ntype=\"string\">5000<", _client.UserSettingsAtStart);
+            Assert.Contains("name=\"ScrollBarOption\"\ntype=\"string\">1<", _client.UserSettingsAtStart);
         }
     }
 }
