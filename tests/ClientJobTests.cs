@@ -61,6 +61,15 @@ namespace elmeLor.Tests
             Assert.Equal("RECEIPTRECEIVEDSUCCESS", session.ReceiveText());
         }
 
+        /// <summary>
+        /// A request on a second connection during a session is answered there and on the session's.
+        /// </summary>
+        private void AssertAnsweredOnBoth(ClientConnection session, string type, string expected)
+        {
+            Assert.Equal(expected, Request(type, type));
+            Assert.Equal(expected, session.ReceiveText());
+        }
+
         private static bool SignerRuns()
         {
             return Process.GetProcessesByName("ixsaLia Signer").Length > 0;
@@ -132,8 +141,7 @@ namespace elmeLor.Tests
             {
                 ClientFixture.WaitFor(SignerRuns);
                 Assert.Equal("CLIENTBUSY", Request("1", "status"));
-                Assert.Equal("SAVESIGNEDDOCSUCCESS", Request("SAVESIGNEDDOC", "save"));
-                Assert.Equal("SAVESIGNEDDOCSUCCESS", session.ReceiveText());
+                AssertAnsweredOnBoth(session, "SAVESIGNEDDOC", "SAVESIGNEDDOCSUCCESS");
                 ReceiveSignedDocument(session, "save.pdf");
             }
             Assert.Equal("TERMINATESIGNINGSESSIONSUCCESS", Request("4", "terminate"));
@@ -145,11 +153,9 @@ namespace elmeLor.Tests
             using (ClientConnection session = StartSession("close.pdf", "HOLD"))
             {
                 ClientFixture.WaitFor(SignerRuns);
-                Assert.Equal("RESUMESIGNINGSESSIONSUCCESS", Request("RESUMESIGNINGSESSION", "resume"));
-                Assert.Equal("RESUMESIGNINGSESSIONSUCCESS", session.ReceiveText());
+                AssertAnsweredOnBoth(session, "RESUMESIGNINGSESSION", "RESUMESIGNINGSESSIONSUCCESS");
                 Assert.True(SignerRuns());
-                Assert.Equal("CLOSESIGNINGSESSIONSUCCESS", Request("CLOSESIGNINGSESSION", "close"));
-                Assert.Equal("CLOSESIGNINGSESSIONSUCCESS", session.ReceiveText());
+                AssertAnsweredOnBoth(session, "CLOSESIGNINGSESSION", "CLOSESIGNINGSESSIONSUCCESS");
                 ReceiveSignedDocument(session, "close.pdf");
             }
             ClientFixture.WaitFor(() => !SignerRuns());
@@ -161,8 +167,7 @@ namespace elmeLor.Tests
             using (ClientConnection session = StartSession("terminate.pdf", "HOLD"))
             {
                 ClientFixture.WaitFor(SignerRuns);
-                Assert.Equal("TERMINATESIGNINGSESSIONSUCCESS", Request("4", "terminate"));
-                Assert.Equal("TERMINATESIGNINGSESSIONSUCCESS", session.ReceiveText());
+                AssertAnsweredOnBoth(session, "4", "TERMINATESIGNINGSESSIONSUCCESS");
                 Assert.False(SignerRuns());
             }
             Assert.Equal("SIGNSESSIONNOTRUNNING", Request("4", "terminate"));
