@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace elmeLor
 {
+    [StructLayout(LayoutKind.Sequential)]
     public class HWProfile
     {
         public Int32 dwDockInfo = 0;

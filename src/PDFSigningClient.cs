@@ -138,6 +138,7 @@ namespace elmeLor
                             byte[] statusClient = GenerateResponseMessage(CLIENTBUSY);
                             newStream.Write(statusClient);
 
+                            newStream.Close();
                             _transRunning = false;
                             return;
 
@@ -234,6 +235,7 @@ namespace elmeLor
                             }
                             curTransType = TransactionType.None;
 
+                            newStream.Close();
                             _transRunning = false;
                             return;
 
@@ -273,6 +275,7 @@ namespace elmeLor
                                 }
                             }
 
+                            newStream.Close();
                             _transRunning = false;
                             return;
                         case TransactionType.ResumeSiginigSession:
@@ -311,6 +314,7 @@ namespace elmeLor
                                 }
                             }
 
+                            newStream.Close();
                             _transRunning = false;
                             return;
                         case TransactionType.CloseSigningSession:
@@ -349,6 +353,7 @@ namespace elmeLor
                                 }
                             }
 
+                            newStream.Close();
                             _transRunning = false;
                             return;
 
@@ -367,6 +372,7 @@ namespace elmeLor
                             byte[] statusOther = GenerateResponseMessage(CLIENTBUSY);
                             newStream.Write(statusOther);
 
+                            newStream.Close();
                             _transRunning = false;
                             return;
 
@@ -1894,6 +1900,15 @@ namespace elmeLor
                     return TransactionType.None;
                 }
 
+                if (!checkAuthID())
+                {
+                    if (log.IsDebugEnabled)
+                    {
+                        log.Debug("PDFSigningClient :: parseNewData :: Server authenticationID mismatch with the Client authenticationID. Hence return ClientStatus");
+                    }
+                    return TransactionType.ClientStatus;
+                }
+
                 switch (_messageType)
                 {
                     case CLIENTSTATUS:
@@ -2058,7 +2073,7 @@ namespace elmeLor
                         {
                             if (System.Text.Encoding.UTF8.GetString(_bytesReceived, j, 1) != "~")
                             {
-                                _pdfFileName += System.Text.Encoding.UTF8.GetString(_bytesReceived, j, 1);
+                                _pdfFileName = System.Text.Encoding.UTF8.GetString(_bytesReceived, i, j - i + 1);
                             }
                             else
                             {
@@ -2067,7 +2082,7 @@ namespace elmeLor
                                 {
                                     if (System.Text.Encoding.UTF8.GetString(_bytesReceived, k, 1) != "~")
                                     {
-                                        _serverMachineName += System.Text.Encoding.UTF8.GetString(_bytesReceived, k, 1);
+                                        _serverMachineName = System.Text.Encoding.UTF8.GetString(_bytesReceived, j, k - j + 1);
                                     }
                                     else
                                     {
@@ -2647,7 +2662,7 @@ namespace elmeLor
                         tmpfilename = string.Empty;
                         for (int j = 0; j < FName.Length; j++)
                         {
-                            tmpfilename += System.Text.Encoding.UTF8.GetString(FName, j, 1);
+                            tmpfilename = System.Text.Encoding.UTF8.GetString(FName, 0, j + 1);
                         }
 
                         l1 = k;

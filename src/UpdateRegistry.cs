@@ -106,7 +106,7 @@ namespace elmeLor
             string _svalue = String.Empty;
             if (_homeScreenKey == null)
             {
-                _homeScreenKey = Registry.LocalMachine.OpenSubKey(_regPath);
+                _homeScreenKey = Registry.LocalMachine.OpenSubKey(_clientPath);
             }
 
             if (_homeScreenKey != null)
@@ -124,7 +124,7 @@ namespace elmeLor
             string _svalue = String.Empty;
             if (_homeScreenKey == null)
             {
-                _homeScreenKey = Registry.LocalMachine.OpenSubKey(_regPath);
+                _homeScreenKey = Registry.LocalMachine.OpenSubKey(_clientPath);
             }
 
             if (_homeScreenKey != null)
@@ -254,6 +254,7 @@ namespace elmeLor
                 string encodePwd =
                     Convert.ToBase64String(
                     sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes("pdocsigner")));
+                sha256.Dispose();
                 _clientKey.SetValue("Password",
                                 encodePwd);
             }
@@ -282,7 +283,7 @@ namespace elmeLor
                                     "2");
                 }
 
-                _svalue = (string)_clientKey.GetValue("PasswordRequired", "0");
+                _svalue = (string)_clientKey.GetValue("PasswordRequired", "");
                 if (_svalue.Equals(""))
                 {
                     _clientKey.SetValue("PasswordRequired",

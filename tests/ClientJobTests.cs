@@ -105,11 +105,11 @@ namespace elmeLor.Tests
         {
             using (ClientConnection session = _client.Connect())
             {
-                session.Send("2", ServerStandIn.PushPdfBody("DONE", "push.pdf", "test-server", Sample("sample.xml"), Sample("sample.pdf")));
-                Assert.Equal("Received PDF file push.pdf of length " + Sample("sample.pdf").Length, session.ReceiveText());
-                string folder = Path.Combine(ClientFixture.DataFolder, "push");
-                Assert.Equal(Sample("sample.pdf"), File.ReadAllBytes(Path.Combine(folder, "push.pdf")));
-                Assert.Equal(Sample("sample.xml"), File.ReadAllBytes(Path.Combine(folder, "push.xml")));
+                session.Send("2", ServerStandIn.PushPdfBody("DONE", "prüfung.pdf", "test-server", Sample("sample.xml"), Sample("sample.pdf")));
+                Assert.Equal("Received PDF file prüfung.pdf of length " + Sample("sample.pdf").Length, session.ReceiveText());
+                string folder = Path.Combine(ClientFixture.DataFolder, "prüfung");
+                Assert.Equal(Sample("sample.pdf"), File.ReadAllBytes(Path.Combine(folder, "prüfung.pdf")));
+                Assert.Equal(Sample("sample.xml"), File.ReadAllBytes(Path.Combine(folder, "prüfung.xml")));
                 Assert.True(File.Exists(Path.Combine(folder, "ParameterSchema.xml")));
 
                 Assert.Equal("CLIENTBUSY", Request("1", "status"));
@@ -167,6 +167,12 @@ namespace elmeLor.Tests
             using (ClientConnection session = StartSession("terminate.pdf", "HOLD"))
             {
                 ClientFixture.WaitFor(SignerRuns);
+                using (ClientConnection otherId = new ClientConnection("localhost", ClientFixture.Port, "wrong-id", 60000))
+                {
+                    otherId.Send("4", "terminate");
+                    Assert.Equal("CLIENTBUSY", otherId.ReceiveText());
+                }
+                Assert.True(SignerRuns());
                 AssertAnsweredOnBoth(session, "4", "TERMINATESIGNINGSESSIONSUCCESS");
                 Assert.False(SignerRuns());
             }
@@ -179,15 +185,15 @@ namespace elmeLor.Tests
             string files = Path.Combine(_client.Root, "upload");
             Directory.CreateDirectory(files);
             File.WriteAllText(Path.Combine(files, "a.png"), "first image");
-            File.WriteAllText(Path.Combine(files, "b.png"), "second image");
-            byte[] body = ServerStandIn.HomeScreenBody("1", "", "1", "0", "", new[] { Path.Combine(files, "a.png"), Path.Combine(files, "b.png") }, '0');
+            File.WriteAllText(Path.Combine(files, "bär.png"), "second image");
+            byte[] body = ServerStandIn.HomeScreenBody("1", "", "1", "0", "", new[] { Path.Combine(files, "a.png"), Path.Combine(files, "bär.png") }, '0');
             using (ClientConnection connection = _client.Connect())
             {
                 connection.Send("5", body);
                 Assert.Equal("SETUPHOMESCREENSUCCESS", connection.ReceiveText());
             }
             Assert.Equal("first image", File.ReadAllText(Path.Combine(_client.ImagePath, "a.png")));
-            Assert.Equal("second image", File.ReadAllText(Path.Combine(_client.ImagePath, "b.png")));
+            Assert.Equal("second image", File.ReadAllText(Path.Combine(_client.ImagePath, "bär.png")));
             ClientFixture.WaitFor(() => File.ReadAllText(_client.UserSettings).Contains("name=\"Display-Type\"\ntype=\"string\">1<"));
             Assert.Contains("name=\"Display-Video-Bar\"\ntype=\"string\">0<", File.ReadAllText(_client.UserSettings));
             ClientFixture.WaitFor(() => Process.GetProcessesByName("ixsaLiaProClientHomeScreen").Length > 0);
