@@ -2659,11 +2659,7 @@ namespace elmeLor
                             kk++;
                             k++;
                         }
-                        tmpfilename = string.Empty;
-                        for (int j = 0; j < FName.Length; j++)
-                        {
-                            tmpfilename = System.Text.Encoding.UTF8.GetString(FName, 0, j + 1);
-                        }
+                        tmpfilename = System.Text.Encoding.UTF8.GetString(FName);
 
                         l1 = k;
                         byte[] lastmdatefsize = new byte[4];
