@@ -885,11 +885,11 @@ namespace elmeLor
         }
 
         /// <summary>
-        /// Implementing the ardina async models.
+        /// Callback of the asynchronous wait for the ixsaLia Signer on the named pipe.
         /// </summary>
         private void WaitForConnectionCallBack(IAsyncResult iar)
         {
-            frmSubmitting sctiveForms = null;
+            frmSubmitting submittingForm = null;
             try
             {
                 if (log.IsDebugEnabled)
@@ -964,14 +964,14 @@ namespace elmeLor
                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: No response received from ixsaLia Signer. Before sending the ERROR status to server.");
                     }
                     
-                    byte[] Send2 = GenerateMessage(PDFSIGNINGERROR);
-                    if(Send2 != null)
+                    byte[] errorMessage = GenerateMessage(PDFSIGNINGERROR);
+                    if(errorMessage != null)
                     {
                         try
                         {
                             if (_stream != null)
                             {
-                                _stream.Write(Send2);
+                                _stream.Write(errorMessage);
                                 _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                             }
                         }
@@ -982,7 +982,7 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send the ERROR status to the server in a given period of time. EXCEPTION = " + ex.Message);
                             }
                         }
-                        Send2 = null;
+                        errorMessage = null;
                     }
                     else
                     {
@@ -1016,7 +1016,7 @@ namespace elmeLor
 
                     pipeMS.Close();
 
-                    frmSubmitStatus sActiveForms = null;
+                    frmSubmitStatus statusForm = null;
 
                     switch (outdata)
                     {
@@ -1028,62 +1028,62 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Send CANCEL status to Server.");
                             }
                             
-                            byte[] Send = GenerateMessage(PDFSENDCANCELLED);
-                            if(Send != null)
+                            byte[] cancelMessage = GenerateMessage(PDFSENDCANCELLED);
+                            if(cancelMessage != null)
                             {
                                 try
                                 {
-                                    // Close activesforms
-                                    if (sctiveForms != null)
+                                    // Close the open forms
+                                    if (submittingForm != null)
                                     {
-                                        sctiveForms.Close();
+                                        submittingForm.Close();
                                     }
 
-                                    sctiveForms = new frmSubmitting();
-                                    sctiveForms.Status = "Submitting status to server, please wait.";
-                                    sctiveForms.Show();
-                                    sctiveForms.Refresh();
+                                    submittingForm = new frmSubmitting();
+                                    submittingForm.Status = "Submitting status to server, please wait.";
+                                    submittingForm.Show();
+                                    submittingForm.Refresh();
 
-                                    sctiveForms.Refresh();
+                                    submittingForm.Refresh();
 
-                                    _stream.Write(Send);
+                                    _stream.Write(cancelMessage);
                                     _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
 
-                                    // Close activesforms
-                                    if (sctiveForms != null)
+                                    // Close the open forms
+                                    if (submittingForm != null)
                                     {
-                                        sctiveForms.Close();
+                                        submittingForm.Close();
                                     }
 
-                                    if (sActiveForms != null)
+                                    if (statusForm != null)
                                     {
-                                        sActiveForms.Close();
+                                        statusForm.Close();
                                     }
 
-                                    sActiveForms = new frmSubmitStatus();
+                                    statusForm = new frmSubmitStatus();
 
                                     if (IsDedicatedClient == "1")
                                     {
 
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms.Status = "Session cancelled by user.  Please return the tablet.";
+                                            statusForm.Status = "Session cancelled by user.  Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms.Status = "Session cancelled by user.";
+                                            statusForm.Status = "Session cancelled by user.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms.Status = "Session cancelled by user.";
+                                        statusForm.Status = "Session cancelled by user.";
                                     }
 
-                                    sActiveForms.TimeDelay = 5000;
+                                    statusForm.TimeDelay = 5000;
 
-                                    sActiveForms.Show();
-                                    sActiveForms.Refresh();
-                                    sActiveForms.Close();
+                                    statusForm.Show();
+                                    statusForm.Refresh();
+                                    statusForm.Close();
                                 }
                                 catch (Exception ex)
                                 {
@@ -1092,41 +1092,41 @@ namespace elmeLor
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send the CANCEL status to the server in a given period of time. EXCEPTION = " + ex.Message);
                                     }
 
-                                    // Close activesforms
-                                    if (sctiveForms != null)
+                                    // Close the open forms
+                                    if (submittingForm != null)
                                     {
-                                        sctiveForms.Close();
+                                        submittingForm.Close();
                                     }
 
-                                    // Close activesforms
-                                    if (sActiveForms != null)
+                                    // Close the open forms
+                                    if (statusForm != null)
                                     {
-                                        sActiveForms.Close();
+                                        statusForm.Close();
                                     }
 
-                                    frmSubmitFailure sActiveForms1 = new frmSubmitFailure();
+                                    frmSubmitFailure failureForm = new frmSubmitFailure();
 
                                     if (IsDedicatedClient == "1")
                                     {
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms1.Status = "Communication failure. Please return the tablet.";
+                                            failureForm.Status = "Communication failure. Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms1.Status = "Communication failure.";
+                                            failureForm.Status = "Communication failure.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms1.Status = "Communication failure.";
+                                        failureForm.Status = "Communication failure.";
 
                                     }
-                                    sActiveForms1.ShowDialog();
+                                    failureForm.ShowDialog();
 
                                     
                                 }
-                                Send = null;
+                                cancelMessage = null;
                             }
                             else
                             {
@@ -1134,9 +1134,9 @@ namespace elmeLor
                                 {
                                     log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Error in generating CANCEL message.");
                                 }
-                                if (sctiveForms != null)
+                                if (submittingForm != null)
                                 {
-                                    sctiveForms.Close();
+                                    submittingForm.Close();
                                 }
                             }
 
@@ -1158,14 +1158,14 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Send ERROR status to Server.");
                             }
                             
-                            byte[] Send1 = GenerateMessage(PDFSIGNINGERROR);
-                            if(Send1 != null)
+                            byte[] errorMessage = GenerateMessage(PDFSIGNINGERROR);
+                            if(errorMessage != null)
                             {
                                 try
                                 {
                                     if (_stream != null)
                                     {
-                                        _stream.Write(Send1);
+                                        _stream.Write(errorMessage);
                                         _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                     }
                                 }
@@ -1176,27 +1176,27 @@ namespace elmeLor
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send the ERROR status to the server in a given period of time. EXCEPTION = " + ex.Message);
                                     }
 
-                                    frmSubmitFailure sActiveForms2 = new frmSubmitFailure();
+                                    frmSubmitFailure failureForm = new frmSubmitFailure();
 
                                     if (IsDedicatedClient == "1")
                                     {
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms2.Status = "Communication failure. Please return the tablet.";
+                                            failureForm.Status = "Communication failure. Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms2.Status = "Communication failure.";
+                                            failureForm.Status = "Communication failure.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms2.Status = "Communication failure.";
+                                        failureForm.Status = "Communication failure.";
                                     }
-                                    sActiveForms2.ShowDialog();
+                                    failureForm.ShowDialog();
 
                                 }
-                                Send1 = null;
+                                errorMessage = null;
                             }
                             else
                             {
@@ -1224,14 +1224,14 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Send EXPIRED status to Server.");
                             }
                             
-                            byte[] Send2 = GenerateMessage(PDFSIGNINGEXPIRED);
-                            if(Send2 != null)
+                            byte[] expiredMessage = GenerateMessage(PDFSIGNINGEXPIRED);
+                            if(expiredMessage != null)
                             {
                                 try
                                 {
                                     if (_stream != null)
                                     {
-                                        _stream.Write(Send2);
+                                        _stream.Write(expiredMessage);
                                         _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                     }
                                 }
@@ -1242,27 +1242,27 @@ namespace elmeLor
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send the EXPIRED status to the server in a given period of time. EXCEPTION = " + ex.Message);
                                     }
 
-                                    frmSubmitFailure sActiveForms3 = new frmSubmitFailure();
+                                    frmSubmitFailure failureForm = new frmSubmitFailure();
 
                                     if (IsDedicatedClient == "1")
                                     {
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms3.Status = "Communication failure. Please return the tablet.";
+                                            failureForm.Status = "Communication failure. Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms3.Status = "Communication failure.";
+                                            failureForm.Status = "Communication failure.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms3.Status = "Communication failure.";
+                                        failureForm.Status = "Communication failure.";
                                     }
-                                    sActiveForms3.ShowDialog();
+                                    failureForm.ShowDialog();
 
                                 }
-                                Send2 = null;
+                                expiredMessage = null;
                             }
                             else
                             {
@@ -1310,18 +1310,18 @@ namespace elmeLor
                             {
                                 try
                                 {
-                                    // Close activesforms
-                                    if (sctiveForms != null)
+                                    // Close the open forms
+                                    if (submittingForm != null)
                                     {
-                                        sctiveForms.Close();
+                                        submittingForm.Close();
                                     }
 
-                                    sctiveForms = new frmSubmitting();
-                                    sctiveForms.Status = "Submitting document to server, please wait.";
-                                    sctiveForms.Show();
-                                    sctiveForms.Refresh();
+                                    submittingForm = new frmSubmitting();
+                                    submittingForm.Status = "Submitting document to server, please wait.";
+                                    submittingForm.Show();
+                                    submittingForm.Refresh();
 
-                                    sctiveForms.Refresh();
+                                    submittingForm.Refresh();
 
                                     if (_stream != null)
                                     {
@@ -1329,23 +1329,23 @@ namespace elmeLor
                                         _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                     }
 
-                                    // Close activesforms
-                                    if (sctiveForms != null)
+                                    // Close the open forms
+                                    if (submittingForm != null)
                                     {
-                                        sctiveForms.Close();
+                                        submittingForm.Close();
                                     }
 
-                                    if (sActiveForms != null)
+                                    if (statusForm != null)
                                     {
-                                        sActiveForms.Close();
+                                        statusForm.Close();
                                     }
 
-                                    sActiveForms = new frmSubmitStatus();
-                                    sActiveForms.Status = "Document submitted. Waiting for server acknowledgement...";
-                                    sActiveForms.TimeDelay = 0;
+                                    statusForm = new frmSubmitStatus();
+                                    statusForm.Status = "Document submitted. Waiting for server acknowledgement...";
+                                    statusForm.TimeDelay = 0;
 
-                                    sActiveForms.Show();
-                                    sActiveForms.Refresh();
+                                    statusForm.Show();
+                                    statusForm.Refresh();
                                 }
                                 catch(Exception ex)
                                 {
@@ -1354,36 +1354,36 @@ namespace elmeLor
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send the PDF data to the server in a given period of time. EXCEPTION = " + ex.Message);
                                     }
 
-                                    // Close activesforms
-                                    if (sctiveForms != null)
+                                    // Close the open forms
+                                    if (submittingForm != null)
                                     {
-                                        sctiveForms.Close();
+                                        submittingForm.Close();
                                     }
 
-                                    // Close activesforms
-                                    if (sActiveForms != null)
+                                    // Close the open forms
+                                    if (statusForm != null)
                                     {
-                                        sActiveForms.Close();
+                                        statusForm.Close();
                                     }
 
-                                    frmSubmitFailure sActiveForms1 = new frmSubmitFailure();
+                                    frmSubmitFailure failureForm = new frmSubmitFailure();
                                     
                                     if (IsDedicatedClient == "1")
                                     {
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms1.Status = "Communication failure. Please return the tablet.";
+                                            failureForm.Status = "Communication failure. Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms1.Status = "Communication failure.";
+                                            failureForm.Status = "Communication failure.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms1.Status = "Communication failure.";
+                                        failureForm.Status = "Communication failure.";
                                     }
-                                    sActiveForms1.ShowDialog();
+                                    failureForm.ShowDialog();
 
 
                                     PDFData = null;
@@ -1421,34 +1421,34 @@ namespace elmeLor
                             {
                                 case 1:
 
-                                    // Close activesforms
-                                    if (sActiveForms != null)
+                                    // Close the open forms
+                                    if (statusForm != null)
                                     {
-                                        sActiveForms.Close();
+                                        statusForm.Close();
                                     }
 
-                                    sActiveForms = new frmSubmitStatus();
+                                    statusForm = new frmSubmitStatus();
 
                                     if (IsDedicatedClient == "1")
                                     {
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms.Status = "Document submission completed successfully. Please return the tablet.";
+                                            statusForm.Status = "Document submission completed successfully. Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms.Status = "Document submission completed successfully.";
+                                            statusForm.Status = "Document submission completed successfully.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms.Status = "Document submission completed successfully.";
+                                        statusForm.Status = "Document submission completed successfully.";
                                     }
-                                    sActiveForms.TimeDelay = 5000;
+                                    statusForm.TimeDelay = 5000;
 
-                                    sActiveForms.Show();
-                                    sActiveForms.Refresh();
-                                    sActiveForms.Close();
+                                    statusForm.Show();
+                                    statusForm.Refresh();
+                                    statusForm.Close();
 
 
                                     if (log.IsDebugEnabled)
@@ -1458,10 +1458,10 @@ namespace elmeLor
 
                                     try
                                     {
-                                        byte[] Send3 = GenerateResponseMessage(RECEIPTRECEIVEDSUCCESS);
+                                        byte[] receiptMessage = GenerateResponseMessage(RECEIPTRECEIVEDSUCCESS);
                                         if (_stream != null)
                                         {
-                                            _stream.Write(Send3);
+                                            _stream.Write(receiptMessage);
                                             _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                         }
                                     }
@@ -1477,35 +1477,35 @@ namespace elmeLor
 
                                 case 2:
 
-                                    // Close activesforms
-                                    if (sActiveForms != null)
+                                    // Close the open forms
+                                    if (statusForm != null)
                                     {
-                                        sActiveForms.Close();
+                                        statusForm.Close();
                                     }
 
-                                    sActiveForms = new frmSubmitStatus();
+                                    statusForm = new frmSubmitStatus();
 
                                     if (IsDedicatedClient == "1")
                                     {
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms.Status = "Transaction rejected as the signing session is invalid. Please return the tablet.";
+                                            statusForm.Status = "Transaction rejected as the signing session is invalid. Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms.Status = "Transaction rejected as the signing session is invalid.";
+                                            statusForm.Status = "Transaction rejected as the signing session is invalid.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms.Status = "Transaction rejected as the signing session is invalid.";
+                                        statusForm.Status = "Transaction rejected as the signing session is invalid.";
                                     }
                                     
-                                    sActiveForms.TimeDelay = 5000;
+                                    statusForm.TimeDelay = 5000;
 
-                                    sActiveForms.Show();
-                                    sActiveForms.Refresh();
-                                    sActiveForms.Close();
+                                    statusForm.Show();
+                                    statusForm.Refresh();
+                                    statusForm.Close();
 
                                     if (log.IsDebugEnabled)
                                     {
@@ -1514,10 +1514,10 @@ namespace elmeLor
                                     
                                     try
                                     {
-                                        byte[] Send3 = GenerateResponseMessage(RECEIPTRECEIVEDSUCCESS);
+                                        byte[] receiptMessage = GenerateResponseMessage(RECEIPTRECEIVEDSUCCESS);
                                         if (_stream != null)
                                         {
-                                            _stream.Write(Send3);
+                                            _stream.Write(receiptMessage);
                                             _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                         }
                                     }
@@ -1531,35 +1531,35 @@ namespace elmeLor
                                     break;
 
                                 default:
-                                    // Close activesforms
-                                    if (sActiveForms != null)
+                                    // Close the open forms
+                                    if (statusForm != null)
                                     {
-                                        sActiveForms.Close();
+                                        statusForm.Close();
                                     }
 
-                                    sActiveForms = new frmSubmitStatus();
+                                    statusForm = new frmSubmitStatus();
                                     if (IsDedicatedClient == "1")
                                     {
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms.Status = "Unable to receive response from the server. Please return the tablet.";
+                                            statusForm.Status = "Unable to receive response from the server. Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms.Status = "Unable to receive response from the server.";
+                                            statusForm.Status = "Unable to receive response from the server.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms.Status = "Unable to receive response from the server.";
+                                        statusForm.Status = "Unable to receive response from the server.";
                                     }
 
-                                    sActiveForms.TimeDelay = 3000;
+                                    statusForm.TimeDelay = 3000;
 
 
-                                    sActiveForms.Show();
-                                    sActiveForms.Refresh();
-                                    sActiveForms.Close();
+                                    statusForm.Show();
+                                    statusForm.Refresh();
+                                    statusForm.Close();
                                     if (log.IsDebugEnabled)
                                     {
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Send RECEIPTRECEIVEDFAILED status to Server.");
@@ -1567,10 +1567,10 @@ namespace elmeLor
                                     
                                     try
                                     {
-                                        byte[] Send3 = GenerateResponseMessage(RECEIPTRECEIVEDFAILED);
+                                        byte[] receiptMessage = GenerateResponseMessage(RECEIPTRECEIVEDFAILED);
                                         if (_stream != null)
                                         {
-                                            _stream.Write(Send3);
+                                            _stream.Write(receiptMessage);
                                             _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                         }
                                     }
@@ -1602,14 +1602,14 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Send PDFSAVECANCEL status to the server.");
                             }
                             
-                            byte[] Send4 = GenerateMessage(PDFSAVECANCEL);
-                            if(Send4 != null)
+                            byte[] saveCancelMessage = GenerateMessage(PDFSAVECANCEL);
+                            if(saveCancelMessage != null)
                             {
                                 try
                                 {
                                     if (_stream != null)
                                     {
-                                        _stream.Write(Send4);
+                                        _stream.Write(saveCancelMessage);
                                         _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                     }
                                 }
@@ -1620,7 +1620,7 @@ namespace elmeLor
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send PDFSAVECANCEL status to Server in a given period of time. EXCEPTION = " + ex.Message);
                                     }
                                 }
-                                Send4 = null;
+                                saveCancelMessage = null;
                             }
                             else
                             {
@@ -1640,14 +1640,14 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Send MESSAGETIMOUT status to Server.");
                             }
                             
-                            byte[] Send5 = GenerateMessage(MESSAGETIMOUT);
-                            if(Send5 != null)
+                            byte[] timeoutMessage = GenerateMessage(MESSAGETIMOUT);
+                            if(timeoutMessage != null)
                             {
                                 try
                                 {
                                     if (_stream != null)
                                     {
-                                        _stream.Write(Send5);
+                                        _stream.Write(timeoutMessage);
                                         _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                     }
                                 }
@@ -1658,7 +1658,7 @@ namespace elmeLor
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send MESSAGETIMOUT status to Server in a given period of time. EXCEPTION = " + ex.Message);
                                     }
                                 }
-                                Send5 = null;
+                                timeoutMessage = null;
                             }
                             else
                             {
@@ -1677,14 +1677,14 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Send MESSAGERUNNING status to Server.");
                             }
                             
-                            byte[] Send6 = GenerateMessage(MESSAGERUNNING);
-                            if(Send6 != null)
+                            byte[] runningMessage = GenerateMessage(MESSAGERUNNING);
+                            if(runningMessage != null)
                             {
                                 try
                                 {
                                     if (_stream != null)
                                     {
-                                        _stream.Write(Send6);
+                                        _stream.Write(runningMessage);
                                         _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                     }
                                 }
@@ -1695,7 +1695,7 @@ namespace elmeLor
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send MESSAGERUNNING status to Server in a given period of time. EXCEPTION = " + ex.Message);
                                     }
                                 }
-                                Send6 = null;
+                                runningMessage = null;
                             }
                             else
                             {
@@ -1714,44 +1714,44 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: SECURED received from signing application. Send ERROR status to Server.");
                             }
 
-                            // Close activesforms
-                            if (sActiveForms != null)
+                            // Close the open forms
+                            if (statusForm != null)
                             {
-                                sActiveForms.Close();
+                                statusForm.Close();
                             }
 
-                            sActiveForms = new frmSubmitStatus();
+                            statusForm = new frmSubmitStatus();
 
                             if (IsDedicatedClient == "1")
                             {
                                 if (System.Windows.SystemParameters.IsTabletPC)
                                 {
-                                    sActiveForms.Status = "Permissions for this document do not support this action. Please return the tablet.";
+                                    statusForm.Status = "Permissions for this document do not support this action. Please return the tablet.";
                                 }
                                 else
                                 {
-                                    sActiveForms.Status = "Permissions for this document do not support this action.";
+                                    statusForm.Status = "Permissions for this document do not support this action.";
                                 }
                             }
                             else
                             {
-                                sActiveForms.Status = "Permissions for this document do not support this action.";
+                                statusForm.Status = "Permissions for this document do not support this action.";
                             }
 
-                            sActiveForms.TimeDelay = 3000;
+                            statusForm.TimeDelay = 3000;
 
-                            sActiveForms.Show();
-                            sActiveForms.Refresh();
-                            sActiveForms.Close();
+                            statusForm.Show();
+                            statusForm.Refresh();
+                            statusForm.Close();
 
-                            byte[] Send7 = GenerateMessage(PDFSIGNINGERROR);
-                            if(Send7 != null)
+                            byte[] securedErrorMessage = GenerateMessage(PDFSIGNINGERROR);
+                            if(securedErrorMessage != null)
                             {
                                 try
                                 {
                                     if (_stream != null)
                                     {
-                                        _stream.Write(Send7);
+                                        _stream.Write(securedErrorMessage);
                                         _stream.WriteTimeout = WAIT_FOR_DATA_SENDING;
                                     }
                                 }
@@ -1761,27 +1761,27 @@ namespace elmeLor
                                     {
                                         log.Debug("PDFSigningClient :: WaitForConnectionCallBack :: Unable to send the ERROR status to the server in a given period of time. EXCEPTION = " + ex.Message);
                                     }
-                                    frmSubmitFailure sActiveForms3 = new frmSubmitFailure();
+                                    frmSubmitFailure failureForm = new frmSubmitFailure();
 
                                     if (IsDedicatedClient == "1")
                                     {
                                         if (System.Windows.SystemParameters.IsTabletPC)
                                         {
-                                            sActiveForms3.Status = "Communication failure. Please return the tablet.";
+                                            failureForm.Status = "Communication failure. Please return the tablet.";
                                         }
                                         else
                                         {
-                                            sActiveForms3.Status = "Communication failure.";
+                                            failureForm.Status = "Communication failure.";
                                         }
                                     }
                                     else
                                     {
-                                        sActiveForms3.Status = "Communication failure.";
+                                        failureForm.Status = "Communication failure.";
                                     }
-                                    sActiveForms3.ShowDialog();
+                                    failureForm.ShowDialog();
 
                                 }
-                                Send7 = null;
+                                securedErrorMessage = null;
                             }
                             else
                             {
@@ -1805,9 +1805,9 @@ namespace elmeLor
             }
             catch (Exception ex)
             {
-                if (sctiveForms != null)
+                if (submittingForm != null)
                 {
-                    sctiveForms.Close();
+                    submittingForm.Close();
                 }
                 if (log.IsDebugEnabled)
                 {
