@@ -2102,8 +2102,8 @@ namespace elmeLor
                 if (_ms.Length > 0)
                 {
                     /**
-                     * Format of the peaceful reception data:
-                     * Parameter file | PDf file size | PDF file
+                     * Format of the received data:
+                     * Parameter file | PDF file size | PDF file
                      **/
 
                     _bytesReceived = null;
@@ -2113,27 +2113,27 @@ namespace elmeLor
                         _ms.Close();
                     }
 
-                    // Get the peaceful parameter file
+                    // Get the parameter file
                     if (log.IsDebugEnabled)
                     {
                         log.Debug("PDFSigningClient :: ReadPDFData :: Get the parameter file data");
                     }
-                    byte[] peacefulFileDataLen = new byte[4];
+                    byte[] fileDataLen = new byte[4];
                     for (int i = 0; i < 4; i++)
                     {
-                        peacefulFileDataLen[i] = _bytesReceived[i];
+                        fileDataLen[i] = _bytesReceived[i];
                     }
 
-                    Int32 peaceFulFileLen = BitConverter.ToInt32(peacefulFileDataLen, 0);
+                    Int32 paramFileSize = BitConverter.ToInt32(fileDataLen, 0);
 
-                    byte[] peacefulFileData = new byte[peaceFulFileLen];
+                    byte[] paramFileData = new byte[paramFileSize];
 
       
 
                     int k1 = 0;
-                    for (int i = 4; i < (peaceFulFileLen + 4); i++)
+                    for (int i = 4; i < (paramFileSize + 4); i++)
                     {
-                        peacefulFileData[k1] = _bytesReceived[i];
+                        paramFileData[k1] = _bytesReceived[i];
 
                         k1++;
                     }
@@ -2152,10 +2152,10 @@ namespace elmeLor
 
 
                     // Saves the parameter file
-                    FileStream newStream1 = new FileStream(pdFilePath + "\\" + FileName + ".xml", FileMode.Create);
-                    newStream1.Write(peacefulFileData, 0, peacefulFileData.Length);
-                    newStream1.Flush();
-                    newStream1.Close();
+                    FileStream paramFileStream = new FileStream(pdFilePath + "\\" + FileName + ".xml", FileMode.Create);
+                    paramFileStream.Write(paramFileData, 0, paramFileData.Length);
+                    paramFileStream.Flush();
+                    paramFileStream.Close();
 
                     if (File.Exists(pdFilePath + "\\" + FileName + ".xml"))
                     {
@@ -2167,38 +2167,38 @@ namespace elmeLor
 
 
 
-                    // Get the peaceful PDF file
+                    // Get the PDF file
                     if (log.IsDebugEnabled)
                     {
                         log.Debug("PDFSigningClient :: ReadPDFData :: Get PDF file data");
                     }
                     // Get the length
-                    peacefulFileDataLen = null;
-                    peacefulFileDataLen = new byte[4];
+                    fileDataLen = null;
+                    fileDataLen = new byte[4];
                     k1 = 0;
-                    for (int i = (peaceFulFileLen + 4); i < (peaceFulFileLen + 8); i++)
+                    for (int i = (paramFileSize + 4); i < (paramFileSize + 8); i++)
                     {
-                        peacefulFileDataLen[k1] = _bytesReceived[i];
+                        fileDataLen[k1] = _bytesReceived[i];
                         k1++;
                     }
                     _pdfFileDataLen = 0;
-                    _pdfFileDataLen = BitConverter.ToInt32(peacefulFileDataLen, 0);
+                    _pdfFileDataLen = BitConverter.ToInt32(fileDataLen, 0);
 
                     // Get the data
-                    byte[] peacefulPDFData = new byte[_pdfFileDataLen];
+                    byte[] pdfFileData = new byte[_pdfFileDataLen];
                     k1 = 0;
-                    for (int i = (peaceFulFileLen + 8); i < (_pdfFileDataLen + peaceFulFileLen + 8); i++)
+                    for (int i = (paramFileSize + 8); i < (_pdfFileDataLen + paramFileSize + 8); i++)
                     {
-                        peacefulPDFData[k1] = _bytesReceived[i];
+                        pdfFileData[k1] = _bytesReceived[i];
 
                         k1++;
                     }
 
                     // Saves the PDF File
-                    FileStream newStream2 = new FileStream(pdFilePath + "\\" + FileName + ".pdf", FileMode.Create);
-                    newStream2.Write(peacefulPDFData, 0, peacefulPDFData.Length);
-                    newStream2.Flush();
-                    newStream2.Close();
+                    FileStream pdfFileStream = new FileStream(pdFilePath + "\\" + FileName + ".pdf", FileMode.Create);
+                    pdfFileStream.Write(pdfFileData, 0, pdfFileData.Length);
+                    pdfFileStream.Flush();
+                    pdfFileStream.Close();
 
                     if (File.Exists(pdFilePath + "\\" + FileName + ".pdf"))
                     {
@@ -2220,13 +2220,13 @@ namespace elmeLor
                         {
                             _bytesReceived = null;
                         }
-                        if (peacefulFileData != null)
+                        if (paramFileData != null)
                         {
-                            peacefulFileData = null;
+                            paramFileData = null;
                         }
-                        if (peacefulPDFData != null)
+                        if (pdfFileData != null)
                         {
-                            peacefulPDFData = null;
+                            pdfFileData = null;
                         }
 
                         return false;
@@ -2247,13 +2247,13 @@ namespace elmeLor
                     {
                         _bytesReceived = null;
                     }
-                    if (peacefulFileData != null)
+                    if (paramFileData != null)
                     {
-                        peacefulFileData = null;
+                        paramFileData = null;
                     }
-                    if (peacefulPDFData != null)
+                    if (pdfFileData != null)
                     {
-                        peacefulPDFData = null;
+                        pdfFileData = null;
                     }
                 }
                 else
