@@ -781,9 +781,9 @@ namespace elmeLor
                                 log.Debug("PDFSigningClient :: OnListener :: in TERMINATESIGNINGSESSION");
                             }
                             curTransType = TransactionType.TerminateSigningSession;
-                            int terminateSgnSession1 = TerminateSigningSession();
+                            int terminateSgnSession = TerminateSigningSession();
 
-                            switch (terminateSgnSession1)
+                            switch (terminateSgnSession)
                             {
                                 case 0:
                                     //Successfully terminated signing session
@@ -2512,9 +2512,9 @@ namespace elmeLor
                             log.Debug("PDFSigningClient :: ReadHomeScreenData :: Before deleting existing image files from the image folder.");
                         }
 
-                        foreach (System.String foldername1 in Directory.GetFiles(sPath))
+                        foreach (System.String homeScreenFile in Directory.GetFiles(sPath))
                         {
-                            File.Delete(foldername1);
+                            File.Delete(homeScreenFile);
                         }
                     }
                     else if (DisplayType == "2")
@@ -2524,9 +2524,9 @@ namespace elmeLor
                             log.Debug("PDFSigningClient :: ReadHomeScreenData :: Before deleting existing video files from the video folder.");
                         }
 
-                        foreach (System.String foldername1 in Directory.GetFiles(sPath))
+                        foreach (System.String homeScreenFile in Directory.GetFiles(sPath))
                         {
-                            File.Delete(foldername1);
+                            File.Delete(homeScreenFile);
                         }
                     }
 
@@ -2535,7 +2535,7 @@ namespace elmeLor
                     {
                         log.Debug("PDFSigningClient :: ReadHomeScreenData :: Before calling StoreHomeScreen");
                     }
-                    bool detipStat = StoreHomeScreen(HomescreenFileName, sPath);
+                    bool homeScreenStored = StoreHomeScreen(HomescreenFileName, sPath);
                     if (log.IsDebugEnabled)
                     {
                         log.Debug("PDFSigningClient :: ReadHomeScreenData :: After calling StoreHomeScreen");
@@ -2555,7 +2555,7 @@ namespace elmeLor
                     {
                         log.Debug("PDFSigningClient :: Out ReadHomeScreenData");
                     }
-                    return detipStat;
+                    return homeScreenStored;
                 }
                 else
                 {
@@ -2881,14 +2881,14 @@ namespace elmeLor
                     }
 
                     UpdateRegistry updatereg = new UpdateRegistry();
-                    String IsDedicatedClient1 = updatereg.GetDedicatedOption();
+                    String IsDedicatedClient = updatereg.GetDedicatedOption();
 
-                    if (IsDedicatedClient1 == "0")
+                    if (IsDedicatedClient == "0")
                     {
                         updatereg.GetDisplayHomeScreen();
                     }
 
-                    if (IsDedicatedClient1 == "0")
+                    if (IsDedicatedClient == "0")
                     {
                         StartHomeScreen(true);
                     }
@@ -3378,7 +3378,7 @@ namespace elmeLor
                 }
 
 
-                // ixsaLia Siner application path
+                // ixsaLia Signer application path
                 String SignerAppPath = Assembly.GetEntryAssembly().Location;
                 SignerAppPath = Path.GetDirectoryName(SignerAppPath);
                 SignerAppPath = Path.Combine(SignerAppPath, "ixsaLia Signer.exe");
@@ -3406,12 +3406,12 @@ namespace elmeLor
                 
 
                 // Name the new signer args
-                Process martus = new Process();
-                martus.StartInfo.UseShellExecute = true;
-                martus.StartInfo.FileName = SignerAppPath;
-                martus.StartInfo.Arguments = "\"" + _filePath + "\\" + Path.GetFileNameWithoutExtension(_pdfFileName) + "\\" + _pdfFileName + "*" + RemoveQuotes(_serverMachineName) + "*" + RemoveQuotes(_clientAction) + "\"";
+                Process signerProcess = new Process();
+                signerProcess.StartInfo.UseShellExecute = true;
+                signerProcess.StartInfo.FileName = SignerAppPath;
+                signerProcess.StartInfo.Arguments = "\"" + _filePath + "\\" + Path.GetFileNameWithoutExtension(_pdfFileName) + "\\" + _pdfFileName + "*" + RemoveQuotes(_serverMachineName) + "*" + RemoveQuotes(_clientAction) + "\"";
 
-                martus.Start();
+                signerProcess.Start();
 
                 
                 if (_signingTimeout != 0)
@@ -3632,7 +3632,7 @@ namespace elmeLor
             }
         }
 
-        private static bool IgnoreCertificateErrorsCallback(Object sender, X509Certificate certificate,
+        private static bool ValidateCertificateCallback(Object sender, X509Certificate certificate,
             X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == SslPolicyErrors.None;
@@ -3662,7 +3662,7 @@ namespace elmeLor
                 ApplicationPath = System.IO.Path.Combine(ApplicationPath, "ixsaLiaSocket.pfx");
 
 
-                RemoteCertificateValidationCallback validationCallback = IgnoreCertificateErrorsCallback;
+                RemoteCertificateValidationCallback validationCallback = ValidateCertificateCallback;
                 X509Certificate serverCertificate = null;
 
                 try
@@ -3766,26 +3766,26 @@ namespace elmeLor
                 {
                     log.Debug("PDFSigningClient :: in DeleteTempFiles");
                 }
-                foreach (String foldername in Directory.GetFiles(_filePath))
+                foreach (String tempFile in Directory.GetFiles(_filePath))
                 {
-                    if (foldername.LastIndexOf(".Log") < 0)
+                    if (tempFile.LastIndexOf(".Log") < 0)
                     {
-                        String paramfilename = Path.GetFileName(foldername);
+                        String fileName = Path.GetFileName(tempFile);
 
-                        if (paramfilename != "DefaultParam.xml")
+                        if (fileName != "DefaultParam.xml")
                         {
-                            File.Delete(foldername);
+                            File.Delete(tempFile);
                         }
                     }
                 }
 
                 String folderName;
-                foreach (String foldername in Directory.GetDirectories(_filePath))
+                foreach (String folderPath in Directory.GetDirectories(_filePath))
                 {
-                    folderName = Path.GetFileName(foldername);
+                    folderName = Path.GetFileName(folderPath);
                     if (folderName != "Images" && folderName != "Video")
                     {
-                        Directory.Delete(foldername, true);
+                        Directory.Delete(folderPath, true);
                     }
                 }
 
@@ -4534,8 +4534,8 @@ namespace elmeLor
         /// </summary>
         public void Send(IPAddress ipAdd, Int32 iServerPortNumber)
         {
-            UdpClient c = new UdpClient();
-            IPEndPoint ip = new IPEndPoint(ipAdd, iServerPortNumber);
+            UdpClient udpClient = new UdpClient();
+            IPEndPoint serverEndPoint = new IPEndPoint(ipAdd, iServerPortNumber);
             System.Net.IPHostEntry ipHostEntry = System.Net.Dns.Resolve(System.Net.Dns.GetHostName());
             System.Net.IPAddress ipAddress = ipHostEntry.AddressList[0];
 
@@ -4547,15 +4547,15 @@ namespace elmeLor
             String PortNumber = ur.GetPortNumber();
 
             friendlyName = RemoveSpecialCharacters(friendlyName);
-            String ss = string.Empty;
-            ss = "IXSALIA:" + ipAddress + ":" + PortNumber + ":" + friendlyName + ":3:";
-            byte[] s = Encoding.UTF8.GetBytes(ss);
-            c.Send(s, s.Length, ip);
+            String message = string.Empty;
+            message = "IXSALIA:" + ipAddress + ":" + PortNumber + ":" + friendlyName + ":3:";
+            byte[] messageBytes = Encoding.UTF8.GetBytes(message);
+            udpClient.Send(messageBytes, messageBytes.Length, serverEndPoint);
             if (log.IsDebugEnabled)
             {
-                log.Debug("UDP message send to Server = " + ss);
+                log.Debug("UDP message send to Server = " + message);
             }
-            c.Close();
+            udpClient.Close();
         }
 
         #region Declarations
