@@ -306,7 +306,7 @@ namespace elmeLor
                                 {
                                     log.Debug("PDFSigningClient :: OnListener :: Send TRANSRESUMESIGNINGSESSIONFAILED status to server");
                                 }
-                                byte[] resumeSgnSessionStatusNotSuccess = GenerateResponseMessage(TRANSRESUMESIGNINGSESSIONFAILED); ;
+                                byte[] resumeSgnSessionStatusNotSuccess = GenerateResponseMessage(TRANSRESUMESIGNINGSESSIONFAILED);
                                 newStream.Write(resumeSgnSessionStatusNotSuccess);
                                 if (_stream != null)
                                 {
@@ -2173,7 +2173,6 @@ namespace elmeLor
                         log.Debug("PDFSigningClient :: ReadPDFData :: Get PDF file data");
                     }
                     // Get the length
-                    fileDataLen = null;
                     fileDataLen = new byte[4];
                     k1 = 0;
                     for (int i = (paramFileSize + 4); i < (paramFileSize + 8); i++)
@@ -2933,9 +2932,7 @@ namespace elmeLor
                     log.Debug("PDFSigingClient :: In SaveSignedDocument");
                 }
 
-                NamedPipeServerStream pipeServer = null;
-
-                pipeServer = new NamedPipeServerStream("ixsaLiaNPIPE", PipeDirection.In, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                NamedPipeServerStream pipeServer = new NamedPipeServerStream("ixsaLiaNPIPE", PipeDirection.In, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
                 if (log.IsDebugEnabled)
                 {
@@ -2952,9 +2949,7 @@ namespace elmeLor
 
                     pipeClient.Connect(10000);
 
-                    byte[] indata = null;
-
-                    indata = Encoding.UTF8.GetBytes(SAVESIGNEDDOCUMENT);
+                    byte[] indata = Encoding.UTF8.GetBytes(SAVESIGNEDDOCUMENT);
 
                     pipeClient.BeginWrite(indata, 0, indata.Length, new AsyncCallback(AsyncSend), pipeClient);
 
@@ -3014,9 +3009,7 @@ namespace elmeLor
 
                     pipeClient.Connect(10000);
 
-                    byte[] indata = null;
-
-                    indata = Encoding.UTF8.GetBytes(RESUMESIGNINGSESSION);
+                    byte[] indata = Encoding.UTF8.GetBytes(RESUMESIGNINGSESSION);
 
                     pipeClient.BeginWrite(indata, 0, indata.Length, new AsyncCallback(AsyncSend), pipeClient);
 
@@ -3088,9 +3081,7 @@ namespace elmeLor
 
                     pipeClient.Connect(10000);
 
-                    byte[] indata = null;
-
-                    indata = Encoding.UTF8.GetBytes(CLOSESIGNINGSESSION);
+                    byte[] indata = Encoding.UTF8.GetBytes(CLOSESIGNINGSESSION);
 
                     pipeClient.BeginWrite(indata, 0, indata.Length, new AsyncCallback(AsyncSend), pipeClient);
 
@@ -3907,9 +3898,7 @@ namespace elmeLor
                     log.Debug("PDFSigningClient :: GetDocReceiptStatus :: Before calling ReadReceiptData");
                 }
 
-                MemoryTributary PDFData = new MemoryTributary();
-
-                PDFData = ReadReceiptData(strm);
+                MemoryTributary PDFData = ReadReceiptData(strm);
 
 
 
@@ -3921,7 +3910,7 @@ namespace elmeLor
                     }
 
                     _transRunning = false;
-                    return 0; ;
+                    return 0;
                 }
                 if (log.IsDebugEnabled)
                 {
@@ -4221,9 +4210,7 @@ namespace elmeLor
 
                 byte[] pdfData = new byte[0];
 
-                String filename = _pdfFileName;
-
-                byte[] filenameArr = Encoding.UTF8.GetBytes(filename + "~");
+                byte[] filenameArr = Encoding.UTF8.GetBytes(_pdfFileName + "~");
 
                 byte[] pdfDataLen = BitConverter.GetBytes(pdfData.Length);
 
@@ -4291,9 +4278,7 @@ namespace elmeLor
                     return null;
                 }
 
-                String filename = _pdfFileName;
-
-                byte[] filenameArr = Encoding.UTF8.GetBytes(filename + "~");
+                byte[] filenameArr = Encoding.UTF8.GetBytes(_pdfFileName + "~");
 
                 byte[] pdfDataLen = BitConverter.GetBytes(pdfData.Length);
 
@@ -4539,16 +4524,13 @@ namespace elmeLor
             System.Net.IPHostEntry ipHostEntry = System.Net.Dns.Resolve(System.Net.Dns.GetHostName());
             System.Net.IPAddress ipAddress = ipHostEntry.AddressList[0];
 
-            String friendlyName = string.Empty;
-
-            friendlyName = ipHostEntry.HostName;
+            String friendlyName = ipHostEntry.HostName;
 
             UpdateRegistry ur = new UpdateRegistry();
             String PortNumber = ur.GetPortNumber();
 
             friendlyName = RemoveSpecialCharacters(friendlyName);
-            String message = string.Empty;
-            message = "IXSALIA:" + ipAddress + ":" + PortNumber + ":" + friendlyName + ":3:";
+            String message = "IXSALIA:" + ipAddress + ":" + PortNumber + ":" + friendlyName + ":3:";
             byte[] messageBytes = Encoding.UTF8.GetBytes(message);
             udpClient.Send(messageBytes, messageBytes.Length, serverEndPoint);
             if (log.IsDebugEnabled)
@@ -4659,7 +4641,7 @@ namespace elmeLor
         TransactionType curTransType= TransactionType.None;
 
         public const int WAIT_FOR_DATA_RECEIVING = 120000; // 2 min
-        public const int WAIT_FOR_DATA_SENDING = (120000); // 2 min
+        public const int WAIT_FOR_DATA_SENDING = 120000; // 2 min
 
 
         private SslStream _stream = null;

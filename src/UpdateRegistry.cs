@@ -77,7 +77,7 @@ namespace elmeLor
             if (_regKey != null)
             {
                 _svalue = (string)_regKey.GetValue("Port Number");
-                return (_svalue);
+                return _svalue;
             }
 
             return null;
@@ -94,7 +94,7 @@ namespace elmeLor
             if (_regKey != null)
             {
                 _svalue = (string)_regKey.GetValue("AuthenticationID");
-                return (_svalue);
+                return _svalue;
             }
 
             return null;
@@ -112,7 +112,7 @@ namespace elmeLor
             if (_homeScreenKey != null)
             {
                 _svalue = (string)_homeScreenKey.GetValue("Image-Path");
-                return (_svalue);
+                return _svalue;
             }
 
             return null;
@@ -130,7 +130,7 @@ namespace elmeLor
             if (_homeScreenKey != null)
             {
                 _svalue = (string)_homeScreenKey.GetValue("Video-Path");
-                return (_svalue);
+                return _svalue;
             }
 
             return null;
@@ -149,7 +149,7 @@ namespace elmeLor
                 _svalue = (string)_clientKey.GetValue("Display-HomeScreen");
             }
 
-            return (_svalue);
+            return _svalue;
         }
 
         public string GetDedicatedOption()
@@ -161,7 +161,7 @@ namespace elmeLor
                 _svalue = (string)_clientKey.GetValue("DedicatedClient");
             }
 
-            return (_svalue);
+            return _svalue;
         }
 
         public string GetHomeScreenMinimizeOption()
@@ -173,7 +173,7 @@ namespace elmeLor
                 _svalue = (string)_clientKey.GetValue("Minimize-HomeScreen");
             }
 
-            return (_svalue);
+            return _svalue;
         }
         public void SetDisplayType(string displayType)
         {
