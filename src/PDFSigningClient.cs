@@ -3247,21 +3247,21 @@ namespace elmeLor
                 // Read the DataLength
                 _bufferRead = null;
                 _bufferRead = new byte[50];
-                int lenRead1 = 0;
-                while (lenRead1 < 4)
+                int lenRead = 0;
+                while (lenRead < 4)
                 {
                     byte[] tmpBuff = new byte[1];
                     if(strm.Read(tmpBuff,0,1) == 1)
                     {
-                        _bufferRead[lenRead1] = tmpBuff[0];
-                        lenRead1 ++;
+                        _bufferRead[lenRead] = tmpBuff[0];
+                        lenRead ++;
                     }
                     else
                     {
                         break;
                     }
                 }
-                if (lenRead1 < 4)
+                if (lenRead < 4)
                 {
                     if (_bufferRead != null)
                     {
@@ -3284,22 +3284,22 @@ namespace elmeLor
                 }
 
                 // read the PDF Data
-                lenRead1 = -1;
+                lenRead = -1;
                 int dataRead = 0;
 
                 Data = new byte[16384];
                 while (dataRead < dataLength)
                 {
-                    lenRead1 = strm.Read(Data, 0, Data.Length);
-                    if (lenRead1 <= 0)
+                    lenRead = strm.Read(Data, 0, Data.Length);
+                    if (lenRead <= 0)
                     {
                         _ms = null;
                         break;
                     }
 
-                    _ms.Write(Data, 0, lenRead1);
+                    _ms.Write(Data, 0, lenRead);
 
-                    dataRead += lenRead1;
+                    dataRead += lenRead;
                 }
                 if (Data != null)
                 {
@@ -4017,15 +4017,15 @@ namespace elmeLor
                 {
                     log.Debug("PDFSigningClient :: ReadReceiptData :: Before reading data length");
                 }
-                int lenRead1 = 0;
+                int lenRead = 0;
 
-                while (lenRead1 < 4)
+                while (lenRead < 4)
                 {
                     byte[] tmpBuff = new byte[1];
                     if(strm.Read(tmpBuff,0,1) == 1)
                     {
-                        _bufferRead[lenRead1] = tmpBuff[0];
-                        lenRead1 ++;
+                        _bufferRead[lenRead] = tmpBuff[0];
+                        lenRead ++;
                     }
                     else
                     {
@@ -4033,7 +4033,7 @@ namespace elmeLor
                     }
                 }
 
-                if (lenRead1 < 4)
+                if (lenRead < 4)
                 {
                     if (log.IsDebugEnabled)
                     {
@@ -4076,7 +4076,7 @@ namespace elmeLor
                     _ms = null;
                     return _ms;
                 }
-                lenRead1 = -1;
+                lenRead = -1;
                 int dataRead = 0;
                 if (log.IsDebugEnabled)
                 {
@@ -4087,16 +4087,16 @@ namespace elmeLor
 
                 while (dataRead < dataLength)
                 {
-                    lenRead1 = strm.Read(Data, 0, Data.Length);
-                    if (lenRead1 <= 0)
+                    lenRead = strm.Read(Data, 0, Data.Length);
+                    if (lenRead <= 0)
                     {
                         _ms = null;
                         break;
                     }
 
-                    _ms.Write(Data, 0, lenRead1);
+                    _ms.Write(Data, 0, lenRead);
 
-                    dataRead += lenRead1;
+                    dataRead += lenRead;
                 }
 
                 if (Data != null)
@@ -4133,7 +4133,7 @@ namespace elmeLor
 
 
 
-        #endregion Asnyn
+        #endregion Async
 
 
         #region outMsgGeneration
