@@ -11,7 +11,7 @@ namespace elmeLor
         const int SW_HIDE = 0;
         const int SW_SHOW = 5;
 
-        // Changes the visibiility of the window
+        // Changes the visibility of the window
         [DllImport("user32.dll")]
         static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
